@@ -10,6 +10,11 @@ namespace UpdateApplication
     /// </summary>
     public class InfoTreeItem
     {
+        public InfoTreeItem()
+        {
+            InfoDescription = string.Empty;
+        }
+
         public string InfoDescription { get; set; }
         public ImageSource InfoImageUri { get; set; }
     }

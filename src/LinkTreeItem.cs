@@ -10,6 +10,11 @@ namespace UpdateApplication
     /// </summary>
     public class LinkTreeItem
     {
+        public LinkTreeItem()
+        {
+            LinkDescription = string.Empty;
+        }
+
         public Uri LinkURI { get; set; }
         public string LinkDescription { get; set; }
     }

@@ -5,6 +5,15 @@ using System.Windows.Controls;
 
 namespace UpdateApplication
 {
+    /* 
+     *
+     *  class NewsTreeItem
+     *          ||
+     *          \/
+     *  newsLinks (list of class LinkTreeItem)
+     * 
+     */
+
     /// <summary>
     /// A news entry whose links are shown as child items beneath it.
     /// </summary>

@@ -5,6 +5,21 @@ using System.Windows.Controls;
 
 namespace UpdateApplication
 {
+    /* 
+     *
+     *  class VersionHistoryTreeItem
+     *          ||
+     *          \/
+     *  versions (list of class VersionTreeItem)
+     *          ||
+     *          \/
+     *  class VersionTreeItem
+     *          ||
+     *          \/
+     *  links (list of class InfoTreeItem)
+     * 
+     */
+
     /// <summary>
     /// Top level of the version history, grouping version entries beneath one description.
     /// </summary>
