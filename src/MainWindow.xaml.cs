@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Configuration;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
@@ -199,7 +200,7 @@ namespace UpdateApplication
 			{
 				try
 				{
-					var req = (HttpWebRequest) WebRequest.Create("https://updates.example/updatecheck/" + stickerCode);
+					var req = (HttpWebRequest) WebRequest.Create(ConfigurationManager.AppSettings["UpdateServer"] + stickerCode);
 					var resp = (HttpWebResponse) req.GetResponse();
 					Stream dataStream = resp.GetResponseStream();
 
