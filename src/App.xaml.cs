@@ -38,12 +38,11 @@ namespace UpdateApplication
             foreach (string arg in allArguments)
             {
                 commArgs = arg.Trim().Split('=');
-                // An "oem" part with no '=' leaves commArgs with one element, and reading
-                // commArgs[1] throws.
+                // An "oem" part with no '=' gives no oem id.
                 switch (commArgs[0].ToLower())
                 {
                     case "oem":
-                        this.oemID = commArgs[1];
+                        this.oemID = commArgs.Length > 1 ? commArgs[1] : null;
                         break;
                     case "force":
                         forceUpdate = true;
@@ -109,6 +108,7 @@ namespace UpdateApplication
 
                             try { if (subKey != null) { lastUpdate = subKey.GetValue("UpdateDate").ToString(); } }
                             catch (Exception) { }
+                            if (subKey != null) { subKey.Close(); }
 
                             if (retry)
                             {
@@ -214,9 +214,10 @@ namespace UpdateApplication
                 }
                 else
                 {
-                    // Finds the running instance by process name; if its window handle is zero the
-                    // foreground call does nothing.
-                    Process[] prcs = Process.GetProcessesByName("UpdateApplication");
+                    // Finds the running instance by process name, skipping this one; if its window
+                    // handle is zero the foreground call does nothing.
+                    Process[] prcs = Process.GetProcessesByName("UpdateApplication")
+                        .Where(p => p.Id != Process.GetCurrentProcess().Id).ToArray();
                     if (prcs.Length > 0)
                     {
                         SetForegroundWindow(prcs[0].MainWindowHandle);

@@ -201,19 +201,15 @@ namespace UpdateApplication
 				try
 				{
 					var req = (HttpWebRequest) WebRequest.Create(ConfigurationManager.AppSettings["UpdateServer"] + stickerCode);
-					var resp = (HttpWebResponse) req.GetResponse();
-					Stream dataStream = resp.GetResponseStream();
-
-					var reader = new StreamReader(dataStream);
+					using (var resp = (HttpWebResponse) req.GetResponse())
+					using (Stream dataStream = resp.GetResponseStream())
+					using (var reader = new StreamReader(dataStream))
 					// The response is written to newchangelog.xml first, so a failed download
 					// leaves changelog.xml untouched.
-					var writer = new StreamWriter(newFilePath);
-
-					writer.Write(reader.ReadToEnd());
-
-					reader.Close();
-					writer.Close();
-					dataStream.Close();
+					using (var writer = new StreamWriter(newFilePath))
+					{
+						writer.Write(reader.ReadToEnd());
+					}
 
 					// The download replaces the cache only when its checksum differs. An identical
 					// file sets showWindow to false and leaves the cache as it is.
@@ -268,6 +264,7 @@ namespace UpdateApplication
 						// Convert.ToDateTime(null) gives DateTime.MinValue, so the label still
 						// shows a date.
 						LastUpdateLabel.Content = "Last check on " + Convert.ToDateTime(_result).ToString("MMMM dd, yyyy H:mm:ss");
+						__regKey.Close();
 					}
 				}
 			}
@@ -287,6 +284,7 @@ namespace UpdateApplication
 					{
 					}
 					LastUpdateLabel.Content = "Last check on " + Convert.ToDateTime(_result).ToString("MMMM dd, yyyy H:mm:ss");
+					__regKey.Close();
 				}
 			}
 
