@@ -26,14 +26,14 @@ namespace UpdateApplication
 
         protected override void OnStartup(StartupEventArgs e)
         {
-            string rezArgs = string.Empty;
+            string joinedArgs = string.Empty;
             foreach (string s in e.Args)
-                rezArgs += s + " ";
-            rezArgs = rezArgs.TrimEnd();
+                joinedArgs += s + " ";
+            joinedArgs = joinedArgs.TrimEnd();
 
             // Arguments are joined and then split on '/', so "/oem=X /silent" gives "oem=X" and
             // "silent"; a value containing '/' or spaces is cut apart.
-            string[] allArguments = rezArgs.Split('/');
+            string[] allArguments = joinedArgs.Split('/');
             string[] commArgs;
             foreach (string arg in allArguments)
             {
@@ -97,26 +97,26 @@ namespace UpdateApplication
                             string checkUpdateInterval = "W";
                             string lastUpdate = null;
 
-                            bool retry = false;
-                            bool retry1 = false;
+                            bool resetAutomaticUpdate = false;
+                            bool resetUpdateInterval = false;
                             // A missing value makes ToString throw on null, which marks that value
                             // to be written back with its default.
                             try { if (subKey != null) { automaticUpdate = subKey.GetValue("AutomaticUpdate").ToString(); } }
-                            catch (Exception) { retry = true; }
+                            catch (Exception) { resetAutomaticUpdate = true; }
                             try { if (subKey != null) { checkUpdateInterval = subKey.GetValue("UpdateInterval").ToString(); } }
-                            catch (Exception) { retry1 = true; }
+                            catch (Exception) { resetUpdateInterval = true; }
 
                             try { if (subKey != null) { lastUpdate = subKey.GetValue("UpdateDate").ToString(); } }
                             catch (Exception) { }
                             if (subKey != null) { subKey.Close(); }
 
-                            if (retry)
+                            if (resetAutomaticUpdate)
                             {
-                                string keyUpdateInterval = @"HKEY_CURRENT_USER\SOFTWARE\Prilaria\novaPDF 8\" + oemID;
-                                Registry.SetValue(keyUpdateInterval, "AutomaticUpdate", 1, RegistryValueKind.String);
+                                string keyAutomaticUpdate = @"HKEY_CURRENT_USER\SOFTWARE\Prilaria\novaPDF 8\" + oemID;
+                                Registry.SetValue(keyAutomaticUpdate, "AutomaticUpdate", 1, RegistryValueKind.String);
                             }
 
-                            if (retry1)
+                            if (resetUpdateInterval)
                             {
                                 string keyUpdateInterval = @"HKEY_CURRENT_USER\SOFTWARE\Prilaria\novaPDF 8\" + oemID;
                                 Registry.SetValue(keyUpdateInterval, "UpdateInterval", "W", RegistryValueKind.String);
@@ -216,11 +216,11 @@ namespace UpdateApplication
                 {
                     // Finds the running instance by process name, skipping this one; if its window
                     // handle is zero the foreground call does nothing.
-                    Process[] prcs = Process.GetProcessesByName("UpdateApplication")
+                    Process[] processes = Process.GetProcessesByName("UpdateApplication")
                         .Where(p => p.Id != Process.GetCurrentProcess().Id).ToArray();
-                    if (prcs.Length > 0)
+                    if (processes.Length > 0)
                     {
-                        SetForegroundWindow(prcs[0].MainWindowHandle);
+                        SetForegroundWindow(processes[0].MainWindowHandle);
                     }
                     this.Shutdown();
                     return;
@@ -234,14 +234,14 @@ namespace UpdateApplication
 
         private bool OpenUpdateApp(string oemID, SingleClient client, bool checkUpdate)
         {
-            MainWindow StartWindow = new MainWindow(client, oemID, silentRun);
-            StartWindow.Title = GetCTMInfo(oemID, "CPN") + " " + StartWindow.Title;
-            StartWindow.Update(checkUpdate);
+            MainWindow startWindow = new MainWindow(client, oemID, silentRun);
+            startWindow.Title = GetCTMInfo(oemID, "CPN") + " " + startWindow.Title;
+            startWindow.Update(checkUpdate);
             // The window is shown only when forced or when Update decided it should be; otherwise
             // the caller shuts down.
-            if (forceUpdate || StartWindow.showWindow)
+            if (forceUpdate || startWindow.showWindow)
             {
-                StartWindow.Show();
+                startWindow.Show();
                 return true;
             }
             return false;
@@ -252,11 +252,11 @@ namespace UpdateApplication
         /// Returns the value for a key from the edition's settings file, or null when the file,
         /// header or key is absent.
         /// </summary>
-        private string GetCTMInfo(string eomID, string info)
+        private string GetCTMInfo(string oemID, string info)
         {
             string[] allLines;
-            string rez = null;
-            string ctmPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\Prilaria\\novaPDF 8\\" + eomID + "\\" + eomID + ".ctm";
+            string result = null;
+            string ctmPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\Prilaria\\novaPDF 8\\" + oemID + "\\" + oemID + ".ctm";
             if (File.Exists(ctmPath))
             {
                 // The file is read as UTF-16 text.
@@ -273,18 +273,18 @@ namespace UpdateApplication
                                 );
                         allLines = ctm.Split('\n');
 
-                        foreach (string tmp in allLines)
+                        foreach (string line in allLines)
                         {
-                            if (tmp.Contains('='))
+                            if (line.Contains('='))
                             {
                                 // Only text up to the next '=' is kept, so a value that itself
                                 // contains '=' is cut short.
-                                string aux = tmp.Split('=')[0].Trim();
-                                string aux1 = tmp.Split('=')[1].Trim();
+                                string lineKey = line.Split('=')[0].Trim();
+                                string lineValue = line.Split('=')[1].Trim();
                                 // The first matching key wins; later duplicates are ignored.
-                                if (aux.Equals(info.Trim()))
+                                if (lineKey.Equals(info.Trim()))
                                 {
-                                    rez = aux1;
+                                    result = lineValue;
                                     break;
                                 }
                             }
@@ -292,7 +292,7 @@ namespace UpdateApplication
                     }
                 }
             }
-            return rez;
+            return result;
         }
     }
 }
