@@ -73,11 +73,11 @@ namespace UpdateApplication
 			if (this.oemID == "doPdf8_Prilaria")
 			{
 				// set icon for this window
-				var ib = new IconBitmapDecoder(
+				var iconDecoder = new IconBitmapDecoder(
 					new Uri("pack://application:,,,/UpdateApplication;component/Images/dopdf.ico", UriKind.RelativeOrAbsolute),
 					BitmapCreateOptions.None,
 					BitmapCacheOption.Default);
-				Icon = ib.Frames[0];
+				Icon = iconDecoder.Frames[0];
 			}
 
 			showWindow = true;
@@ -232,10 +232,10 @@ namespace UpdateApplication
 					File.Delete(newFilePath);
 
 					DateTime currTime = DateTime.Now;
-					string _regPath = "HKEY_CURRENT_USER\\SOFTWARE\\Prilaria\\novaPDF 8\\" + oemID;
+					string regPath = "HKEY_CURRENT_USER\\SOFTWARE\\Prilaria\\novaPDF 8\\" + oemID;
 					// The time is stored as a culture-formatted string and read back with
 					// Convert.ToDateTime, so writing and reading rely on the same current culture.
-					Registry.SetValue(_regPath, "UpdateDate", currTime, RegistryValueKind.String);
+					Registry.SetValue(regPath, "UpdateDate", currTime, RegistryValueKind.String);
 
 					LastUpdateLabel.Content = "Last check on " + currTime.ToString("MMMM dd, yyyy H:mm:ss");
 				}
@@ -247,44 +247,44 @@ namespace UpdateApplication
 						                "or contact your network administrator.");
 					}
 					//read last date from registry
-					string _regKey = "SOFTWARE\\Prilaria\\novaPDF 8\\" + oemID;
-					RegistryKey __regKey = Registry.CurrentUser.OpenSubKey(_regKey);
-					string _result = null;
-					if (__regKey != null)
+					string regPath = "SOFTWARE\\Prilaria\\novaPDF 8\\" + oemID;
+					RegistryKey regKey = Registry.CurrentUser.OpenSubKey(regPath);
+					string lastUpdate = null;
+					if (regKey != null)
 					{
 						try
 						{
-							_result = __regKey.GetValue("UpdateDate").ToString();
+							lastUpdate = regKey.GetValue("UpdateDate").ToString();
 						}
-						catch (Exception ex)
+						catch (Exception)
 						{
 						}
 
-						// A missing UpdateDate value leaves _result null, and
+						// A missing UpdateDate value leaves lastUpdate null, and
 						// Convert.ToDateTime(null) gives DateTime.MinValue, so the label still
 						// shows a date.
-						LastUpdateLabel.Content = "Last check on " + Convert.ToDateTime(_result).ToString("MMMM dd, yyyy H:mm:ss");
-						__regKey.Close();
+						LastUpdateLabel.Content = "Last check on " + Convert.ToDateTime(lastUpdate).ToString("MMMM dd, yyyy H:mm:ss");
+						regKey.Close();
 					}
 				}
 			}
 			else
 			{
 				//read last date from registry
-				string _regKey = "SOFTWARE\\Prilaria\\novaPDF 8\\" + oemID;
-				RegistryKey __regKey = Registry.CurrentUser.OpenSubKey(_regKey);
-				string _result = null;
-				if (__regKey != null)
+				string regPath = "SOFTWARE\\Prilaria\\novaPDF 8\\" + oemID;
+				RegistryKey regKey = Registry.CurrentUser.OpenSubKey(regPath);
+				string lastUpdate = null;
+				if (regKey != null)
 				{
 					try
 					{
-						_result = __regKey.GetValue("UpdateDate").ToString();
+						lastUpdate = regKey.GetValue("UpdateDate").ToString();
 					}
-					catch (Exception ex)
+					catch (Exception)
 					{
 					}
-					LastUpdateLabel.Content = "Last check on " + Convert.ToDateTime(_result).ToString("MMMM dd, yyyy H:mm:ss");
-					__regKey.Close();
+					LastUpdateLabel.Content = "Last check on " + Convert.ToDateTime(lastUpdate).ToString("MMMM dd, yyyy H:mm:ss");
+					regKey.Close();
 				}
 			}
 
@@ -487,12 +487,12 @@ namespace UpdateApplication
 
 								newsItem.NewsDescription = "News";
 
-								foreach (XmlNode newNode in childNode.ChildNodes)
+								foreach (XmlNode newsNode in childNode.ChildNodes)
 								{
 									string strNewsTitle = string.Empty;
 									string strNewsLink = string.Empty;
 
-									foreach (XmlNode infoNode in newNode)
+									foreach (XmlNode infoNode in newsNode)
 									{
 										if (infoNode.Name.ToLower().Trim().Equals("date"))
 										{
@@ -662,7 +662,7 @@ namespace UpdateApplication
 			return crc;
 		}
 
-		private const int SIZE_OF_UNIT32 = 4;
+		private const int SIZE_OF_UINT32 = 4;
 		private const int PARTIAL_CHECKSUM_SIZE = 1024;
 
 		/// <summary>
@@ -678,12 +678,12 @@ namespace UpdateApplication
 			uint carryCount = 0;
 
 			// take ints from the buffer
-			while (count >= SIZE_OF_UNIT32)
+			while (count >= SIZE_OF_UINT32)
 			{
 				checkSum += BitConverter.ToUInt32(array, startIndex);
 
-				startIndex += SIZE_OF_UNIT32;
-				count -= SIZE_OF_UNIT32;
+				startIndex += SIZE_OF_UINT32;
+				count -= SIZE_OF_UINT32;
 
 				// handle carry.
 				if (checkSum < tempCheckSum)
