@@ -32,7 +32,7 @@ namespace UpdateApplication
         public VersionHistoryTreeItem()
         {
             // Created empty so version entries can be appended without a null check.
-            this.VersionsHistoryLinks = new ObservableCollection<UpdateApplication.VersionTreeItem>();
+            this.VersionsHistoryLinks = new ObservableCollection<VersionTreeItem>();
         }
     }
 }

@@ -20,7 +20,7 @@ namespace UpdateApplication
         public VersionTreeItem()
         {
             // Created empty here so callers can add info items straight after construction.
-            this.VersionsLinks = new ObservableCollection<UpdateApplication.InfoTreeItem>();
+            this.VersionsLinks = new ObservableCollection<InfoTreeItem>();
         }
     }
 }
